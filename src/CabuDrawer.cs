@@ -35,9 +35,9 @@ namespace CabuDrawerMachine
 
         void GlobalManager_DoorSwitch(SwitchState obj)
         {
-            // Logout is only offered while the drawer is open and is disabled again when it
-            // closes.
-            Global.SetLogoutEnabled(obj == SwitchState.Open);
+            // Like login, logout is only offered while the drawer is closed and is disabled while
+            // it is open.
+            Global.SetLogoutEnabled(obj == SwitchState.Closed);
         }        
 
         private bool _alreadyFired = false;
@@ -73,10 +73,8 @@ namespace CabuDrawerMachine
                 transitionTable[state][Transitions.ToShoppingList] = ShowShoppingList;
             }
 
-            // On the take screen the shopping list transition is removed rather than redirected,
-            // and the find items and notes exits are added only if missing so an existing handler
-            // is kept.
-            transitionTable[States.TakeScreen].Remove(Transitions.ToShoppingList);
+            // On the take screen the find items and notes exits are added only if missing so an
+            // existing handler is kept.
             if (!transitionTable[States.TakeScreen].ContainsKey(Transitions.EXIT_SHOW_FIND_ITEMS))
             {
                 transitionTable[States.TakeScreen].Add(Transitions.EXIT_SHOW_FIND_ITEMS, Global.ShowFindItems);

@@ -147,11 +147,11 @@ namespace CabuDrawerMachine
             {
                 DoorSwitch(obj);
             }
-            // With unlockOnClose, closing the drawer locks it again, and opening it while an
-            // employee is logged in calls Unlock, which waits until the switch reads closed.
+            // With unlockOnClose, opening the drawer locks it, and closing it while an employee
+            // is logged in unlocks it again.
             if (_unlockOnClose)
             {
-                if (obj == SwitchState.Closed)
+                if (obj == SwitchState.Open)
                 {
                     Lock();
                 }

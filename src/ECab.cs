@@ -22,12 +22,16 @@ namespace CabuDrawerMachine
         public override void Initialize()
         {
             // The base Initialize must run first because it loads the hardware settings before
-            // this subscribes to the door switch.
+            // this subscribes to the door switch and the lock.
             base.Initialize();
 
             if (HardwareInterface is IDoorSwitch)
             {
                 ((IDoorSwitch)HardwareInterface).DoorSwitch += new System.Action<SwitchState>(Hardware_DoorSwitch);
+            }
+            if (HardwareInterface is ILockable)
+            {
+                ((ILockable)HardwareInterface).LockStateChanged += new System.Action<LockState>(Hardware_LockStateChanged);
             }
         }
 
@@ -44,7 +48,7 @@ namespace CabuDrawerMachine
         }
 
         /// <summary>
-        /// This handler is never subscribed in this class.
+        /// The take screen's items are issued as soon as the lock opens.
         /// </summary>
         void Hardware_LockStateChanged(LockState obj)
         {

@@ -81,6 +81,50 @@ namespace CabuDrawerMachine.Tests
 
         #endregion
 
+        #region The four mends
+
+        [Fact]
+        public void ECabIssuesTheTakeScreensItemsWhenItsLockOpens()
+        {
+            var machine = Start<ECab>();
+            ((ILockable)machine.HardwareInterface).Unlock();
+            Assert.Contains("Issuing the take screen's items", _output.ToString());
+        }
+
+        [Fact]
+        public void OpeningTheDrawerLocksItAndClosingItUnlocksItForTheEmployee()
+        {
+            Start<CabuDrawer>();
+            ATRLiteManager.Global.CurrentEmployee = "ann";
+            Global.TransitionState(States.Authenticate, Transitions.LoginAccepted);
+            WithinTwoSeconds(() => Door(SwitchState.Open));
+            Assert.Equal(LockState.Closed, _locks.Last());
+            Door(SwitchState.Closed);
+            Assert.Equal(LockState.Open, _locks.Last());
+            Assert.DoesNotContain("ERROR", _output.ToString());
+        }
+
+        [Fact]
+        public void LogoutIsOfferedOnlyWhileTheDrawerIsClosed()
+        {
+            Start<CabuDrawer>();
+            Door(SwitchState.Open);
+            Assert.False(Global.LogoutEnabled);
+            Door(SwitchState.Closed);
+            Assert.True(Global.LogoutEnabled);
+        }
+
+        [Fact]
+        public void ECabOpenedByAnEmployeeReachesTheItemList()
+        {
+            Start<ECab>();
+            ATRLiteManager.Global.CurrentEmployee = "ann";
+            Door(SwitchState.Open);
+            Assert.Equal(typeof(TakeScreen), Global.CurrentScreen);
+        }
+
+        #endregion
+
         #region Jobs
 
         [Fact]
@@ -97,6 +141,7 @@ namespace CabuDrawerMachine.Tests
         [Theory]
         [InlineData(States.Authenticate, Transitions.LoginAccepted, "Screen: CostCentersGridScreen")]
         [InlineData(States.Authenticate, Transitions.ToShoppingList, "Screen: CostCentersGridScreen")]
+        [InlineData(States.TakeScreen, Transitions.ToShoppingList, "Screen: CostCentersGridScreen")]
         [InlineData(States.TakeScreen, Transitions.EXIT_SHOW_FIND_ITEMS, "Showing find items")]
         [InlineData(States.TakeScreen, Transitions.EXIT_SHOW_NOTES, "Showing notes")]
         [InlineData(States.Authenticate, Transitions.ToShowNRIOut, "Screen: NonRFIDItemsOut")]
