@@ -252,6 +252,8 @@ namespace CabuDrawerMachine
         #region IDisposable Members
         public void Dispose()
         {
+            // The constructor's door switch subscription on the global manager ends with the machine.
+            MachineManager.GlobalManager.DoorSwitch -= GlobalManager_DoorSwitch;
             _machineInterface.Dispose();
         }
         #endregion
