@@ -57,18 +57,18 @@ namespace CabuDrawerMachine
             MachineManager.OnLogEvent(this, "Adding custom screen logic for CabuDrawer");
             // The state list is copied before the loop because the dictionary cannot be written to
             // while the query is enumerating it.
-            var smStates = new List<States>(from o in transitionTable
-                                            where o.Value.ContainsKey(Transitions.LoginAccepted)
-                                            select o.Key);
-            foreach (var state in smStates)
+            var loginAcceptedStates = new List<States>(from o in transitionTable
+                                                       where o.Value.ContainsKey(Transitions.LoginAccepted)
+                                                       select o.Key);
+            foreach (var state in loginAcceptedStates)
             {
                 transitionTable[state][Transitions.LoginAccepted] = CabuDrawerLoginAccepted;
             }
 
-            var lAcceptedOut = new List<States>(from o in transitionTable
-                                           where o.Value.ContainsKey(Transitions.ToShoppingList)
-                                           select o.Key);
-            foreach (var state in lAcceptedOut)
+            var shoppingListStates = new List<States>(from o in transitionTable
+                                                      where o.Value.ContainsKey(Transitions.ToShoppingList)
+                                                      select o.Key);
+            foreach (var state in shoppingListStates)
             {
                 transitionTable[state][Transitions.ToShoppingList] = ShowShoppingList;
             }
