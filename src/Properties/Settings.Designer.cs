@@ -14,8 +14,8 @@ namespace CabuDrawerMachine.Properties {
         
         private static string[] _readOnly = new string[]
         {
-            $"{nameof(LockComPort)}",
-            $"{nameof(SwitchComPort)}",
+            nameof(LockComPort),
+            nameof(SwitchComPort),
         };
 
         public static Settings Default {
